@@ -141,14 +141,14 @@ namespace RoleSheetExporter
             headRow = new Row();
             // This leading cell has no CellReference, so it takes the next position, column A, in
             // front of the referenced cells.
-            headRow.AppendChild(new Cell() { DataType = CellValues.InlineString, CellValue = new CellValue(string.Empty) });
+            headRow.AppendChild(new Cell() { DataType = CellValues.String, CellValue = new CellValue(string.Empty) });
 
-            headRow.AppendChild(new Cell() { DataType = CellValues.InlineString, CellReference = "B" + rowCounter.ToString(), StyleIndex = 2, CellValue = new CellValue(tableHeader) });
+            headRow.AppendChild(new Cell() { DataType = CellValues.String, CellReference = "B" + rowCounter.ToString(), StyleIndex = 2, CellValue = new CellValue(tableHeader) });
             // Header cells are repeated across every merged column so the style on each one,
             // borders for instance, shows along the whole merged range. Misc sections span B:C and
             // the rest span B:J, so index 2 (C) or 9 (J) is the last column.
             for (int i = 2, col = (isMisc ? 2 : 9); i <= col; i++)
-                headRow.AppendChild(new Cell() { DataType = CellValues.InlineString, CellReference = colIndices[i] + rowCounter.ToString(), StyleIndex = 2, CellValue = new CellValue(tableHeader) });
+                headRow.AppendChild(new Cell() { DataType = CellValues.String, CellReference = colIndices[i] + rowCounter.ToString(), StyleIndex = 2, CellValue = new CellValue(tableHeader) });
             sheetData.Append(headRow);
             // The merge range must match the header cells written above: "B1:J1" for a normal
             // section, "B1:C1" for a misc one.
@@ -158,11 +158,11 @@ namespace RoleSheetExporter
 
             headRow = new Row();
 
-            headRow.AppendChild(new Cell() { DataType = CellValues.InlineString, CellValue = new CellValue(string.Empty) });
+            headRow.AppendChild(new Cell() { DataType = CellValues.String, CellValue = new CellValue(string.Empty) });
             int colCounter = 1;
             foreach (DataColumn col in refTable.Columns)
             {
-                headRow.AppendChild(new Cell() { DataType = CellValues.InlineString, CellReference = colIndices[colCounter] + rowCounter.ToString(), StyleIndex = 3, CellValue = new CellValue(col.ColumnName) });
+                headRow.AppendChild(new Cell() { DataType = CellValues.String, CellReference = colIndices[colCounter] + rowCounter.ToString(), StyleIndex = 3, CellValue = new CellValue(col.ColumnName) });
                 colCounter++;
             }
             sheetData.AppendChild(headRow);
@@ -172,13 +172,13 @@ namespace RoleSheetExporter
             {
                 headRow = new Row();
 
-                headRow.AppendChild(new Cell() { DataType = CellValues.InlineString, CellValue = new CellValue(string.Empty) });
+                headRow.AppendChild(new Cell() { DataType = CellValues.String, CellValue = new CellValue(string.Empty) });
                 colCounter = 1;
                 foreach (DataColumn dc in refTable.Columns)
                 {
                     headRow.AppendChild(new Cell()
                     {
-                        DataType = CellValues.InlineString,
+                        DataType = CellValues.String,
                         CellReference = colIndices[colCounter] + rowCounter.ToString(),
                         StyleIndex = (dc.ColumnName == "Entity" || dc.ColumnName == "Privilege") ? (uint)4 : (uint)1,
                         CellValue = new CellValue(string.IsNullOrEmpty(dr[dc].ToString()) ? "NONE" : dr[dc].ToString())
