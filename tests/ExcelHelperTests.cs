@@ -48,7 +48,8 @@ public class ExcelHelperTests
     {
         string path = null;
         var done = new ManualResetEventSlim();
-        ExcelHelper.GetExcel(new Dictionary<string, DataSet> { { "1", RoleDataSet("Sales Manager") }, { "2", RoleDataSet("a/b:c") } },
+        var role = RoleDataSet("Sales Manager");
+        ExcelHelper.GetExcel(new Dictionary<string, DataSet> { { "1", role }, { "2", RoleDataSet("a/b:c") } },
             p => { path = p; done.Set(); });
         Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
 
@@ -71,7 +72,7 @@ public class ExcelHelperTests
                     bool misc = section[1].EndsWith("Privileges");
                     Assert.Equal(section[1], cells["B" + row]);
                     Assert.Contains("B" + row + ":" + (misc ? "C" : "J") + row, merges);
-                    row += 2 + RoleDataSet("x").Tables[section[0]].Rows.Count + (misc ? 2 : 3);
+                    row += 2 + role.Tables[section[0]].Rows.Count + (misc ? 2 : 3);
                 }
 
                 Assert.Equal("Account", cells["B3"]);
