@@ -78,7 +78,7 @@ namespace RoleSheetExporter
             }
             catch (FormatException ex)
             {
-                MessageBox.Show(this, ex.Message);
+                ShowException(ex);
                 return;
             }
             state.IsConnected = false;
