@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using AsyncServices;
 using Microsoft.Xrm.Sdk;
@@ -51,5 +52,38 @@ public class AsyncServiceTests
 
         Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
         Assert.NotNull(caught);
+    }
+
+    // Holds the workers' completions until the test runs them, as a window's dispatcher does.
+    class QueuedContext : SynchronizationContext
+    {
+        public readonly BlockingCollection<Action> Posted = new BlockingCollection<Action>();
+        public override void Post(SendOrPostCallback d, object state) { Posted.Add(() => d(state)); }
+    }
+
+    [Fact]
+    public void CancelAllOperationsStopsTheCallbacksOfRunningRequests()
+    {
+        var service = new AsyncService("127.0.0.1", @"domain\user", "pass");
+        var context = new QueuedContext();
+        bool called = false;
+        SynchronizationContext.SetSynchronizationContext(context);
+        try
+        {
+            service.Execute(new OrganizationRequest("WhoAmI"), response => called = true, ex => called = true);
+            service.Execute(new RetrieveOrganizationsRequest(), (DiscoveryRequestCallback)(response => called = true), ex => called = true);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+        }
+        service.CancelAllOperations();
+
+        for (int i = 0; i < 2; i++)
+        {
+            Assert.True(context.Posted.TryTake(out Action completed, TimeSpan.FromSeconds(60)));
+            completed();
+        }
+        Assert.False(called);
     }
 }

@@ -49,8 +49,8 @@ public class ExcelHelperTests
         string path = null;
         var done = new ManualResetEventSlim();
         var role = RoleDataSet("Sales Manager");
-        ExcelHelper.GetExcel(new Dictionary<string, DataSet> { { "1", role }, { "2", RoleDataSet("a/b:c") } },
-            p => { path = p; done.Set(); });
+        ExcelHelper.GetExcel(new Dictionary<string, DataSet> { { "1", role }, { "2", RoleDataSet("a/b:c") }, { "3", RoleDataSet("Sales Manager") } },
+            p => { path = p; done.Set(); }, ex => done.Set());
         Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
 
         try
@@ -58,7 +58,8 @@ public class ExcelHelperTests
             using (var document = SpreadsheetDocument.Open(path, false))
             {
                 var workbook = document.WorkbookPart;
-                Assert.Equal(new[] { "Sales Manager", "abc" }, workbook.Workbook.Sheets.Elements<Sheet>().Select(s => s.Name.Value));
+                // Roles of one name in two business units get sheets of their own names.
+                Assert.Equal(new[] { "Sales Manager", "abc", "Sales Manager (3)" }, workbook.Workbook.Sheets.Elements<Sheet>().Select(s => s.Name.Value));
 
                 var sheet = ((WorksheetPart)workbook.GetPartById(workbook.Workbook.Sheets.Elements<Sheet>().First().Id)).Worksheet;
                 var cells = sheet.Descendants<Cell>().Where(c => c.CellReference != null)
@@ -88,5 +89,22 @@ public class ExcelHelperTests
         {
             File.Delete(path);
         }
+    }
+
+    [Fact]
+    public void GetExcelHandsAFailedExportToTheExceptionHandler()
+    {
+        string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var before = Directory.GetFiles(home, "*.xlsx");
+        var role = RoleDataSet("Sales Manager");
+        role.Tables.Remove("cee_table");
+        Exception caught = null;
+        var done = new ManualResetEventSlim();
+        ExcelHelper.GetExcel(new Dictionary<string, DataSet> { { "1", role } }, p => done.Set(), ex => { caught = ex; done.Set(); });
+
+        Assert.True(done.Wait(TimeSpan.FromSeconds(60)));
+        Assert.NotNull(caught);
+        foreach (var partial in Directory.GetFiles(home, "*.xlsx").Except(before))
+            File.Delete(partial);
     }
 }

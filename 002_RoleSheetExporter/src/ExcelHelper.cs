@@ -1,3 +1,4 @@
+using AsyncServices;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -13,20 +14,27 @@ namespace RoleSheetExporter
     {
         /// <summary>
         /// Returns at once. The workbook is written on a BackgroundWorker, and the callback
-        /// receives the saved file's path once the work is done.
+        /// receives the saved file's path once the work is done, or the exception handler its
+        /// error.
         /// </summary>
-        public static void GetExcel(Dictionary<string, DataSet> dataSets, ExcelSaveCallback excelSaveCallback)
+        public static void GetExcel(Dictionary<string, DataSet> dataSets, ExcelSaveCallback excelSaveCallback, ExceptionHandler exceptionHandler)
         {
             var worker = new BackgroundWorker();
             worker.DoWork += worker_DoWork;
-            worker.RunWorkerCompleted += worker_RunWorkerCompleted;
+            worker.RunWorkerCompleted += (sender, e) =>
+            {
+                if (e.Error != null)
+                    exceptionHandler(e.Error);
+                else
+                    worker_RunWorkerCompleted(sender, e);
+            };
             worker.RunWorkerAsync(new Dictionary<string, object> { { "callback", excelSaveCallback }, { "datasets", dataSets } });
         }
 
         private static void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // If DoWork threw, accessing e.Result rethrows that error here, so the callback is
-            // never called.
+            // Only a DoWork that did not throw gets here, as accessing e.Result would rethrow its
+            // error.
             ExcelSaveCallback callback = (ExcelSaveCallback)((Dictionary<string, object>)e.Result)["callback"];
             callback(((Dictionary<string, object>)e.Result)["path"].ToString());
         }
@@ -246,13 +254,18 @@ namespace RoleSheetExporter
 
                     var sheetName = dataSet.DataSetName;
                     // Excel rejects sheet names containing / \ * [ ] : so they are stripped; a
-                    // name left empty after stripping, or one that repeats an earlier role's name,
-                    // is not handled here and Excel will refuse the workbook.
+                    // name left empty after stripping is not handled here and Excel will refuse
+                    // the workbook.
                     sheetName = sheetName.Replace("/", string.Empty).Replace(@"\", string.Empty).Replace(@"*", string.Empty).Replace(@"[", string.Empty).Replace(@"]", string.Empty).Replace(@":", string.Empty);
                     // Excel caps sheet names at 31 characters; cutting to 30 keeps one under that
                     // limit.
                     if (sheetName.Length > 30)
                         sheetName = sheetName.Substring(0, 30);
+                    // Excel also refuses two sheets of one name, whatever their case, as roles of
+                    // one name in two business units would give, so a repeated name takes the
+                    // sheet's id.
+                    if (sheets.Elements<Sheet>().Any(s => string.Equals(s.Name.Value, sheetName, StringComparison.OrdinalIgnoreCase)))
+                        sheetName = sheetName.Substring(0, Math.Min(sheetName.Length, 24)) + " (" + SheetId + ")";
 
                     Sheet sheet = new Sheet() { Id = sheetId, SheetId = SheetId, Name = sheetName };
 

@@ -170,7 +170,7 @@ namespace RoleSheetExporter
                         {
                             SetBackgroundWork(false);
                             MessageBox.Show(this, "Saved to " + path);
-                        });
+                        }, ShowException);
                 }, (exception, parameters) => ShowException(exception), role);
             }
         }

@@ -73,9 +73,15 @@ namespace AsyncServices
 
         /// <summary>
         /// Tracks workers that are still running, so CancelAllOperations can reach them. A worker
-        /// is added before it starts and removed in its completion handler.
+        /// is added before it starts and removed in its completion handler, or by
+        /// CancelAllOperations.
         /// </summary>
         List<BackgroundWorker> currentWorkers = new List<BackgroundWorker>();
+
+        /// <summary>
+        /// The proxies are not thread-safe, so workers take this lock while they build or use one.
+        /// </summary>
+        private readonly object serviceLock = new object();
 
         #region Constructors
 
@@ -136,6 +142,8 @@ namespace AsyncServices
 
             var clientCredentials = new ClientCredentials();
             clientCredentials.Windows.ClientCredential = new NetworkCredential(_username, _password, _domain);
+            if (_orgService != null)
+                _orgService.Dispose();
             _orgService = new OrganizationServiceProxy(servicecConfiguration, clientCredentials);
 
         }
@@ -157,7 +165,8 @@ namespace AsyncServices
             newOrgWorker.WorkerSupportsCancellation = true;
             // The worker is registered before RunWorkerAsync, so a cancel issued right after this
             // returns can still reach it.
-            currentWorkers.Add(newOrgWorker);
+            lock (currentWorkers)
+                currentWorkers.Add(newOrgWorker);
             newOrgWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(newOrgWorker__doWorkEventHandlerExecute);
             newOrgWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(newOrgWorker_RunWorkerCompleted);
 
@@ -184,7 +193,8 @@ namespace AsyncServices
         {
             System.ComponentModel.BackgroundWorker newOrgWorker = new BackgroundWorker();
             newOrgWorker.WorkerSupportsCancellation = true;
-            currentWorkers.Add(newOrgWorker);
+            lock (currentWorkers)
+                currentWorkers.Add(newOrgWorker);
             newOrgWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(newDiscWorker__doWorkEventHandlerExecute);
             newOrgWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(newDiscWorker_RunWorkerCompleted);
 
@@ -212,7 +222,8 @@ namespace AsyncServices
         {
             System.ComponentModel.BackgroundWorker newOrgWorker = new BackgroundWorker();
             newOrgWorker.WorkerSupportsCancellation = true;
-            currentWorkers.Add(newOrgWorker);
+            lock (currentWorkers)
+                currentWorkers.Add(newOrgWorker);
             newOrgWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(newOrgWorker__doWorkEventHandlerExecute);
             newOrgWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(newOrgWorker_RunWorkerCompleted);
 
@@ -240,7 +251,8 @@ namespace AsyncServices
         {
             System.ComponentModel.BackgroundWorker newOrgWorker = new BackgroundWorker();
             newOrgWorker.WorkerSupportsCancellation = true;
-            currentWorkers.Add(newOrgWorker);
+            lock (currentWorkers)
+                currentWorkers.Add(newOrgWorker);
             newOrgWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(newDiscWorker__doWorkEventHandlerExecute);
             newOrgWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(newDiscWorker_RunWorkerCompleted);
 
@@ -265,10 +277,14 @@ namespace AsyncServices
         /// </summary>
         private void newOrgWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
-            currentWorkers.Remove((BackgroundWorker)sender);
+            // A worker that CancelAllOperations has dropped hands nothing back, so neither
+            // delegate is called.
+            lock (currentWorkers)
+                if (!currentWorkers.Remove((BackgroundWorker)sender))
+                    return;
             bool hasParameters = false;
-            // e.Result is always set by the DoWork handler, because it catches every exception, so
-            // e.Error is not consulted here.
+            // Past that check e.Result is always set by the DoWork handler, because it catches
+            // every exception, so e.Error is not consulted here.
             if (((Dictionary<string, object>)e.Result).ContainsKey("parameters"))
                 hasParameters = true;
 
@@ -309,6 +325,11 @@ namespace AsyncServices
 
         private void newOrgWorker__doWorkEventHandlerExecute(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
+            if (((BackgroundWorker)sender).CancellationPending)
+            {
+                e.Cancel = true;
+                return;
+            }
             // Copies into a fresh dictionary only what the completion handler needs, and adds
             // either the response or the exception.
             Dictionary<string, object> returnValues = new Dictionary<string, object>();
@@ -327,7 +348,8 @@ namespace AsyncServices
                 // The OrganizationService getter returns null before InitializeService has been
                 // called. The resulting exception is caught below and passed to the exception
                 // handler.
-                returnValues.Add("response", OrganizationService.Execute(request));
+                lock (serviceLock)
+                    returnValues.Add("response", OrganizationService.Execute(request));
                 e.Result = returnValues;
             }
             catch (Exception ex)
@@ -351,7 +373,11 @@ namespace AsyncServices
         /// </summary>
         private void newDiscWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
-            currentWorkers.Remove((BackgroundWorker)sender);
+            // A worker that CancelAllOperations has dropped hands nothing back, so neither
+            // delegate is called.
+            lock (currentWorkers)
+                if (!currentWorkers.Remove((BackgroundWorker)sender))
+                    return;
             bool hasParameters = false;
             if (((Dictionary<string, object>)e.Result).ContainsKey("parameters"))
                 hasParameters = true;
@@ -390,6 +416,11 @@ namespace AsyncServices
 
         private void newDiscWorker__doWorkEventHandlerExecute(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
+            if (((BackgroundWorker)sender).CancellationPending)
+            {
+                e.Cancel = true;
+                return;
+            }
             Dictionary<string, object> returnValues = new Dictionary<string, object>();
             bool hasParameters = false;
 
@@ -405,7 +436,8 @@ namespace AsyncServices
                 returnValues.Add("callback", ((Dictionary<string, object>)e.Argument)["callback"]);
                 // This is the first point where the lazy discovery proxy may be created, so the
                 // proxy is built on a worker thread.
-                returnValues.Add("response", DiscoveryService.Execute(request));
+                lock (serviceLock)
+                    returnValues.Add("response", DiscoveryService.Execute(request));
 
                 e.Result = returnValues;
             }
@@ -427,10 +459,14 @@ namespace AsyncServices
         /// </summary>
         public void CancelAllOperations()
         {
-            foreach (BackgroundWorker worker in currentWorkers)
+            lock (currentWorkers)
             {
-                worker.CancelAsync();
-                worker.Dispose();
+                foreach (BackgroundWorker worker in currentWorkers)
+                {
+                    worker.CancelAsync();
+                    worker.Dispose();
+                }
+                currentWorkers.Clear();
             }
         }
         #endregion

@@ -46,10 +46,11 @@ namespace Utility
         {
             using (Stream stream = File.Open(filename, FileMode.Open))
             {
-                // Reading uses a plain serializer with no surrogate or resolver. The type must be
+                // Reading uses the same resolver as writing, with no surrogate. The type must be
                 // the late-bound form that was written, and a missing file throws
                 // FileNotFoundException.
-                DataContractSerializer dcSerializer = new DataContractSerializer(type);
+                DataContractSerializer dcSerializer = new DataContractSerializer(type,
+                    new DataContractSerializerSettings { DataContractResolver = new Microsoft.Xrm.Sdk.KnownTypesResolver() });
                 return dcSerializer.ReadObject(stream);                
             }
         }
