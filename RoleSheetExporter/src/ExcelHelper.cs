@@ -243,7 +243,7 @@ namespace RoleSheetExporter
                     worksheetPart.Worksheet = new Worksheet(new OpenXmlElement[] { worksheetPart.Worksheet, workSheetData });
 
                     Sheets sheets = document.WorkbookPart.Workbook.GetFirstChild<Sheets>();
-                    var sheetId = workbookpart.GetIdOfPart(worksheetPart);
+                    var relationshipId = workbookpart.GetIdOfPart(worksheetPart);
 
                     if (sheets.Elements<Sheet>().Count() > 0)
                     {
@@ -267,7 +267,7 @@ namespace RoleSheetExporter
                     if (sheets.Elements<Sheet>().Any(s => string.Equals(s.Name.Value, sheetName, StringComparison.OrdinalIgnoreCase)))
                         sheetName = sheetName.Substring(0, Math.Min(sheetName.Length, 24)) + " (" + SheetId + ")";
 
-                    Sheet sheet = new Sheet() { Id = sheetId, SheetId = SheetId, Name = sheetName };
+                    Sheet sheet = new Sheet() { Id = relationshipId, SheetId = SheetId, Name = sheetName };
 
                     sheets.Append(sheet);
 

@@ -137,14 +137,14 @@ namespace AsyncServices
         /// <param name="serviceUrl">Url of the Organization Service</param>
         public void InitializeService(string serviceUrl)
         {
-            var servicecConfiguration = ServiceConfigurationFactory.CreateConfiguration<IOrganizationService>(
+            var serviceConfiguration = ServiceConfigurationFactory.CreateConfiguration<IOrganizationService>(
                     new Uri(serviceUrl));
 
             var clientCredentials = new ClientCredentials();
             clientCredentials.Windows.ClientCredential = new NetworkCredential(_username, _password, _domain);
             if (_orgService != null)
                 _orgService.Dispose();
-            _orgService = new OrganizationServiceProxy(servicecConfiguration, clientCredentials);
+            _orgService = new OrganizationServiceProxy(serviceConfiguration, clientCredentials);
 
         }
         #endregion
@@ -191,12 +191,12 @@ namespace AsyncServices
         /// <param name="exceptionHandler">ExceptionHandler - Delegate method</param>
         public BackgroundWorker Execute(Microsoft.Xrm.Sdk.Discovery.DiscoveryRequest request, DiscoveryRequestCallback callBack, ExceptionHandler exceptionHandler)
         {
-            System.ComponentModel.BackgroundWorker newOrgWorker = new BackgroundWorker();
-            newOrgWorker.WorkerSupportsCancellation = true;
+            System.ComponentModel.BackgroundWorker newDiscWorker = new BackgroundWorker();
+            newDiscWorker.WorkerSupportsCancellation = true;
             lock (currentWorkers)
-                currentWorkers.Add(newOrgWorker);
-            newOrgWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(newDiscWorker__doWorkEventHandlerExecute);
-            newOrgWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(newDiscWorker_RunWorkerCompleted);
+                currentWorkers.Add(newDiscWorker);
+            newDiscWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(newDiscWorker__doWorkEventHandlerExecute);
+            newDiscWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(newDiscWorker_RunWorkerCompleted);
 
 
             Dictionary<string, object> parm = new Dictionary<string, object>();
@@ -204,9 +204,9 @@ namespace AsyncServices
             parm.Add("request", request);
             parm.Add("exceptionhandle", exceptionHandler);
 
-            newOrgWorker.RunWorkerAsync(parm);
+            newDiscWorker.RunWorkerAsync(parm);
 
-            return newOrgWorker;
+            return newDiscWorker;
         }
 
         #endregion
@@ -249,12 +249,12 @@ namespace AsyncServices
         /// <param name="parameters">Parameters passed back to the delegate methods</param>
         public BackgroundWorker Execute(Microsoft.Xrm.Sdk.Discovery.DiscoveryRequest request, DiscoveryRequestParameteredCallback callBack, ExceptionParameteredHandler exceptionHandler, object parameters)
         {
-            System.ComponentModel.BackgroundWorker newOrgWorker = new BackgroundWorker();
-            newOrgWorker.WorkerSupportsCancellation = true;
+            System.ComponentModel.BackgroundWorker newDiscWorker = new BackgroundWorker();
+            newDiscWorker.WorkerSupportsCancellation = true;
             lock (currentWorkers)
-                currentWorkers.Add(newOrgWorker);
-            newOrgWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(newDiscWorker__doWorkEventHandlerExecute);
-            newOrgWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(newDiscWorker_RunWorkerCompleted);
+                currentWorkers.Add(newDiscWorker);
+            newDiscWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(newDiscWorker__doWorkEventHandlerExecute);
+            newDiscWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(newDiscWorker_RunWorkerCompleted);
 
 
             Dictionary<string, object> parm = new Dictionary<string, object>();
@@ -263,9 +263,9 @@ namespace AsyncServices
             parm.Add("exceptionhandle", exceptionHandler);
             parm.Add("parameters", parameters);
 
-            newOrgWorker.RunWorkerAsync(parm);
+            newDiscWorker.RunWorkerAsync(parm);
 
-            return newOrgWorker;
+            return newDiscWorker;
         }
 
         #region Background Worker Methods
