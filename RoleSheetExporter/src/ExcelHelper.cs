@@ -144,9 +144,7 @@ namespace RoleSheetExporter
             // most 9 columns; a tenth would run past "J" and throw IndexOutOfRangeException.
             string[] colIndices = { "A", "B", "C", "D", "E", "F", "G", "H", "I", "J" };
 
-            Row headRow = null;
-
-            headRow = new Row();
+            Row headRow = new Row();
             // This leading cell has no CellReference, so it takes the next position, column A, in
             // front of the referenced cells.
             headRow.AppendChild(new Cell() { DataType = CellValues.String, CellValue = new CellValue(string.Empty) });
@@ -249,7 +247,7 @@ namespace RoleSheetExporter
                     {
                         // SheetId must be unique within the workbook, so each new sheet takes the
                         // current maximum plus one, giving 1, 2, 3 and so on.
-                        SheetId = (UInt32)sheets.Elements<Sheet>().Select(s => s.SheetId.Value).Max() + 1;
+                        SheetId = sheets.Elements<Sheet>().Select(s => s.SheetId.Value).Max() + 1;
                     }
 
                     var sheetName = dataSet.DataSetName;
